@@ -423,6 +423,7 @@ namespace OpenDBTool
                 nav2.MoveToNext();      //Move to next node to get the password info
                 textBoxPassword.Text = nav2.Value;
 
+                olddbnamedrop = false;  //Keep this connection's database name, not one saved from the last Oracle connection shown
                 if (dbtype == 1)
                     ChangeDisplaytoSQL();
                 else if (dbtype == 2)
