@@ -1,0 +1,91 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using NUnit.Framework;
+
+namespace OpenDBTool.Tests
+{
+    /// <summary>
+    /// Test and OK against the SQL Server stand-in in stubs/, which this fixture starts on a free
+    /// loopback port.
+    /// </summary>
+    [TestFixture]
+    public class TestConnectionTests : FormTest
+    {
+        Process sqlServer;
+        string server;
+        string connections;
+
+        [TestFixtureSetUp]
+        public void StartStandIns()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server = "127.0.0.1," + port;
+            connections = string.Format(SampleConnections, server);
+
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../../stubs/tds_server.py");
+            sqlServer = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + port + " sa Secret1 Northwind")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            sqlServer.StandardOutput.ReadLine();    // "listening on ..."
+        }
+
+        [TestFixtureTearDown]
+        public void StopStandIns()
+        {
+            sqlServer.Kill();
+        }
+
+        static string LastConnectionUsed()
+        {
+            KeyValueConfigurationElement setting = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None)
+                .AppSettings.Settings["LastConnectionUsed"];
+            return setting == null ? null : setting.Value;
+        }
+
+        [Test]
+        public void TestSql_SucceedsWithTheRightLogin_AndGivesTheServerMessageWithAWrongPassword()
+        {
+            Click(Open(connections), "buttonTest");
+            Assert.AreEqual(new[] { "Test Succeeded" }, Messages);
+
+            Click(Open(connections.Replace("Secret1", "wrong")), "buttonTest");
+            StringAssert.StartsWith("Test Connection Failed \n\n", Messages[1]);
+            StringAssert.Contains("Login failed for user 'sa'.", Messages[1]);
+        }
+
+        [Test]
+        public void OK_TestsAnUntestedConnection_ThenSetsItAndRecordsItsTitle()
+        {
+            OpenDatabase form = Open(connections);
+            Click(form, "buttonOK");
+
+            Assert.AreEqual(new[] { "Test Succeeded" }, Messages);
+            Assert.IsTrue(DataConnection.DBConnectionSet);
+            Assert.AreEqual("Local SQL", DataConnection.GlobalConnectionTitle);
+            Assert.AreEqual("Data Source=" + server + ";Initial Catalog=Northwind;User ID=sa;Password=Secret1", DataConnection.GlobalDBConnection);
+            Assert.AreEqual(1, DataConnection.DBType);
+            Assert.AreEqual("Local SQL", LastConnectionUsed());
+            Assert.IsTrue(form.IsDisposed);
+        }
+
+        [Test]
+        public void OK_WhenTheTestFails_SetsAndRecordsNothing()
+        {
+            OpenDatabase form = Open(connections.Replace("Local SQL", "Bad SQL").Replace("Secret1", "wrong"));
+            Click(form, "buttonOK");
+
+            StringAssert.Contains("Login failed", Messages.Single());
+            Assert.IsFalse(DataConnection.DBConnectionSet);
+            Assert.AreEqual(" ", DataConnection.GlobalDBConnection);
+            Assert.AreNotEqual("Bad SQL", LastConnectionUsed());
+            Assert.IsTrue(form.IsDisposed);
+        }
+    }
+}
