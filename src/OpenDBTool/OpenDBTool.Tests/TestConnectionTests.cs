@@ -1,17 +1,20 @@
 using System;
 using System.Configuration;
+using System.Data.OracleClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Windows.Forms;
 using NUnit.Framework;
 
 namespace OpenDBTool.Tests
 {
     /// <summary>
-    /// Test and OK against the SQL Server stand-in in stubs/, which this fixture starts on a free
-    /// loopback port.
+    /// Test and OK against the stand-ins in stubs/: the SQL Server one that this fixture starts on a
+    /// free loopback port, and the Oracle client library found through LD_LIBRARY_PATH.
     /// </summary>
     [TestFixture]
     public class TestConnectionTests : FormTest
@@ -34,6 +37,9 @@ namespace OpenDBTool.Tests
             sqlServer = Process.Start(new ProcessStartInfo("python3", "\"" + script + "\" " + port + " sa Secret1 Northwind")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             sqlServer.StandardOutput.ReadLine();    // "listening on ..."
+
+            Environment.SetEnvironmentVariable("ORACLE_STUB_SERVICE", "ORCL");
+            Environment.SetEnvironmentVariable("ORACLE_STUB_USER", "scott");
         }
 
         [TestFixtureTearDown]
@@ -58,6 +64,23 @@ namespace OpenDBTool.Tests
             Click(Open(connections.Replace("Secret1", "wrong")), "buttonTest");
             StringAssert.StartsWith("Test Connection Failed \n\n", Messages[1]);
             StringAssert.Contains("Login failed for user 'sa'.", Messages[1]);
+        }
+
+        [Test]
+        public void TestOracle_SucceedsForItsService_AndGivesOra12154ForAnUnknownOne()
+        {
+            OpenDatabase form = Open(connections);
+            Find<ComboBox>(form, "comboBoxConnTitleSelect").SelectedIndex = 1;
+            Click(form, "buttonTest");
+            // Mono's own defect: the finalizer of OracleConnection's pool manager would crash the run at exit.
+            GC.SuppressFinalize(typeof(OracleConnection).GetField("pools", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Assert.AreEqual(new[] { "Test Succeeded" }, Messages);
+
+            form = Open(connections.Replace("ORCL", "NOWHERE"));
+            Find<ComboBox>(form, "comboBoxConnTitleSelect").SelectedIndex = 1;
+            Click(form, "buttonTest");
+            StringAssert.StartsWith("Test Connection Failed!", Messages[1]);
+            StringAssert.Contains("ORA-12154", Messages[1]);
         }
 
         [Test]
