@@ -48,6 +48,12 @@ namespace OpenDBTool.Tests
             sqlServer.Kill();
         }
 
+        [SetUp]
+        public void DeleteTheConfigFile()
+        {
+            File.Delete(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath);
+        }
+
         static string LastConnectionUsed()
         {
             KeyValueConfigurationElement setting = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None)
@@ -101,13 +107,13 @@ namespace OpenDBTool.Tests
         [Test]
         public void OK_WhenTheTestFails_SetsAndRecordsNothing()
         {
-            OpenDatabase form = Open(connections.Replace("Local SQL", "Bad SQL").Replace("Secret1", "wrong"));
+            OpenDatabase form = Open(connections.Replace("Secret1", "wrong"));
             Click(form, "buttonOK");
 
             StringAssert.Contains("Login failed", Messages.Single());
             Assert.IsFalse(DataConnection.DBConnectionSet);
             Assert.AreEqual(" ", DataConnection.GlobalDBConnection);
-            Assert.AreNotEqual("Bad SQL", LastConnectionUsed());
+            Assert.IsNull(LastConnectionUsed());
             Assert.IsTrue(form.IsDisposed);
         }
     }
