@@ -79,7 +79,7 @@ namespace OpenDBTool.Tests
         }
 
         [Test]
-        public void Create_AddsTheConnectionToTheFileAndTheList()
+        public void Create_AddsTheConnectionToTheFileAndTheList_WithThePasswordEncrypted()
         {
             Click(form, "buttonManage");
             Click(form, "buttonCreate");
@@ -91,10 +91,14 @@ namespace OpenDBTool.Tests
             Click(form, "buttonSave");
 
             Assert.AreEqual(new[] { "Local SQL", "Prod Oracle", "Reports & Sales" }, SavedTitles());
-            Assert.AreEqual("db2|Sales|1|report|pw", string.Join("|", Saved().SelectNodes("/db/connection[3]/*[position() > 1]")
+            Assert.AreEqual("db2|Sales|1|report", string.Join("|", Saved().SelectNodes("/db/connection[3]/*[position() > 1 and position() < 6]")
                 .Cast<System.Xml.XmlNode>().Select(n => n.InnerText)));
+            Assert.AreNotEqual("pw", Saved().SelectSingleNode("/db/connection[3]/password").InnerText);
             Assert.AreEqual(SavedTitles(), ListedTitles());
             Assert.AreEqual("Open Database", form.Text);
+
+            Find<ComboBox>(form, "comboBoxConnTitleSelect").SelectedIndex = 2;
+            Assert.AreEqual("pw", Text("textBoxPassword"));
         }
 
         [Test]

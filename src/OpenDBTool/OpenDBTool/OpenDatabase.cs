@@ -5,6 +5,8 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.OracleClient;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.XPath;
@@ -387,6 +389,25 @@ namespace OpenDBTool
             return "concat('" + value.Replace("'", "',\"'\",'") + "')";
         }
 
+        //Encrypt a password for the current Windows user before it is saved in the settings
+        private static string ProtectPassword(string password)
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+        }
+
+        //Decrypt a saved password; one saved in clear text before is read as it stands
+        private static string UnprotectPassword(string value)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return value;
+            }
+        }
+
         //Update the connection details from the settings file
         private void ShowDBConnectionDetails()
         {
@@ -421,7 +442,7 @@ namespace OpenDBTool
                 nav2.MoveToNext();      //Move to next node to get the username info
                 textBoxUsername.Text = nav2.Value;
                 nav2.MoveToNext();      //Move to next node to get the password info
-                textBoxPassword.Text = nav2.Value;
+                textBoxPassword.Text = UnprotectPassword(nav2.Value);
 
                 olddbnamedrop = false;  //Keep this connection's database name, not one saved from the last Oracle connection shown
                 if (dbtype == 1)
@@ -463,7 +484,7 @@ namespace OpenDBTool
                     "<database>" + System.Security.SecurityElement.Escape(textBoxDatabaseName.Text) + "</database>" +
                     "<dbtype>" + db + "</dbtype>" +
                     "<username>" + System.Security.SecurityElement.Escape(textBoxUsername.Text) + "</username>" +
-                    "<password>" + System.Security.SecurityElement.Escape(textBoxPassword.Text) + "</password>" +
+                    "<password>" + ProtectPassword(textBoxPassword.Text) + "</password>" +
                     "</connection>";
 
                 // We add our nodes to the end of the root element
@@ -514,7 +535,7 @@ namespace OpenDBTool
                     "<database>" + System.Security.SecurityElement.Escape(textBoxDatabaseName.Text) + "</database>" +
                     "<dbtype>" + db + "</dbtype>" +
                     "<username>" + System.Security.SecurityElement.Escape(textBoxUsername.Text) + "</username>" +
-                    "<password>" + System.Security.SecurityElement.Escape(textBoxPassword.Text) + "</password>";
+                    "<password>" + ProtectPassword(textBoxPassword.Text) + "</password>";
                 
                 rootnode.ReplaceChild(newconnected, old);
 
