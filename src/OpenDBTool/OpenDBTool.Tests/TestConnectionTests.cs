@@ -62,7 +62,7 @@ namespace OpenDBTool.Tests
         }
 
         [Test]
-        public void TestSql_SucceedsWithTheRightLogin_AndGivesTheServerMessageWithAWrongPassword()
+        public void TestSql_SucceedsWithTheRightLogin_AndGivesTheServerMessageWithAWrongPassword_AlsoAfterTheTypeIsChangedToSql()
         {
             Click(Open(connections), "buttonTest");
             Assert.AreEqual(new[] { "Test Succeeded" }, Messages);
@@ -70,6 +70,18 @@ namespace OpenDBTool.Tests
             Click(Open(connections.Replace("Secret1", "wrong")), "buttonTest");
             StringAssert.StartsWith("Test Connection Failed \n\n", Messages[1]);
             StringAssert.Contains("Login failed for user 'sa'.", Messages[1]);
+
+            OpenDatabase form = Open(connections);
+            Find<ComboBox>(form, "comboBoxConnTitleSelect").SelectedIndex = 1;
+            Click(form, "buttonManage");
+            Click(form, "buttonEdit");
+            Find<ComboBox>(form, "comboBoxDBType").SelectedIndex = 0;
+            Find<TextBox>(form, "textBoxServerName").Text = server;
+            Find<TextBox>(form, "textBoxDatabaseName").Text = "Northwind";
+            Find<TextBox>(form, "textBoxUsername").Text = "sa";
+            Find<TextBox>(form, "textBoxPassword").Text = "Secret1";
+            Click(form, "buttonTest");
+            Assert.AreEqual("Test Succeeded", Messages[2]);
         }
 
         [Test]

@@ -180,6 +180,7 @@ namespace OpenDBTool
 
         private void comboBoxDBType_SelectedIndexChanged(object sender, EventArgs e)
         {
+            dbtype = comboBoxDBType.SelectedIndex + 1;  //Test uses the type that is shown
             if (editmode == true)
             {
                 if (comboBoxDBType.SelectedIndex == 0)
