@@ -530,15 +530,15 @@ namespace OpenDBTool
                 XmlElement rootnode = doc.DocumentElement;
                 old = rootnode.SelectSingleNode("/db/connection[title=" + XPathLiteral(title) + "]");
                 
-                XmlElement newconnected = doc.CreateElement("connection");
-                newconnected.InnerXml = "<title>" + System.Security.SecurityElement.Escape(textBoxConnTitle.Text) + "</title>" +
+                XmlElement newconnection = doc.CreateElement("connection");
+                newconnection.InnerXml = "<title>" + System.Security.SecurityElement.Escape(textBoxConnTitle.Text) + "</title>" +
                     "<server>" + System.Security.SecurityElement.Escape(textBoxServerName.Text) + "</server>" +
                     "<database>" + System.Security.SecurityElement.Escape(textBoxDatabaseName.Text) + "</database>" +
                     "<dbtype>" + db + "</dbtype>" +
                     "<username>" + System.Security.SecurityElement.Escape(textBoxUsername.Text) + "</username>" +
                     "<password>" + ProtectPassword(textBoxPassword.Text) + "</password>";
                 
-                rootnode.ReplaceChild(newconnected, old);
+                rootnode.ReplaceChild(newconnection, old);
 
                 // We save the document into original file.
                 doc.Save(fileName);
